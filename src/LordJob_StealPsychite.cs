@@ -110,7 +110,7 @@ namespace RentaVio
             // Removal happens in a separate pass because changing the list while it is being
             // iterated would throw.
             foreach (Pawn p in toRemove)
-                lord.ownedPawns.Remove(p);
+                lord.Notify_PawnLost(p, p.Dead ? PawnLostCondition.IncappedOrKilled : PawnLostCondition.Vanished);
         }
     }
 }

@@ -150,9 +150,10 @@ namespace Verse.AI.Group
             CheckTransitions(new TriggerSignal { type = TriggerSignalType.Tick });
         }
 
-        public void Notify_PawnLost(Pawn pawn)
+        public void Notify_PawnLost(Pawn pawn, PawnLostCondition cond)
         {
             ownedPawns.Remove(pawn);
+            pawn.mindState.duty = null;
             CheckTransitions(new TriggerSignal { type = TriggerSignalType.PawnLost });
         }
 
@@ -262,6 +263,8 @@ namespace Verse.AI.Group
     }
 
     public enum TriggerSignalType { Tick, PawnLost }
+
+    public enum PawnLostCondition { IncappedOrKilled, ExitedMap, Vanished }
 
     public struct TriggerSignal
     {

@@ -176,14 +176,14 @@ namespace Verse
                 foreach (Thing thing in inventory.innerContainer) GenSpawn.Spawn(thing, Position, map);
                 inventory.innerContainer.Clear();
             }
-            lord?.Notify_PawnLost(this);
+            lord?.Notify_PawnLost(this, PawnLostCondition.IncappedOrKilled);
         }
 
         public void ExitMap()
         {
             Lord lord = GetLord();
             DeSpawn();
-            lord?.Notify_PawnLost(this);
+            lord?.Notify_PawnLost(this, PawnLostCondition.ExitedMap);
         }
 
         protected override void Die(DamageInfo dinfo) => Kill(dinfo);

@@ -163,6 +163,7 @@ namespace RentaVio.Tests
             far.DeSpawn();
             Game.Tick(60);
             Assert.DoesNotContain(far, lord.ownedPawns);
+            Assert.Null(far.mindState.duty);
         }
     }
 }
