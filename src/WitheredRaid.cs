@@ -195,11 +195,11 @@ public static List<ThingDef> GetPsychiteDefs()
 
             if (target != null)
             {
-                Job goingforit = JobMaker.MakeJob(JobDefOf.TakeInventory, target);
+                Job takeJob = JobMaker.MakeJob(JobDefOf.TakeInventory, target);
                 // The count is the whole stack, so one job takes all of it.
-                goingforit.count = target.stackCount;
-                goingforit.canBashDoors = true;
-                return goingforit;
+                takeJob.count = target.stackCount;
+                takeJob.canBashDoors = true;
+                return takeJob;
             }
 
             // Nothing accessible to normal traversal - look again, allowing destroyable obstacles
@@ -223,10 +223,10 @@ public static List<ThingDef> GetPsychiteDefs()
 
             // Edge case: with PassAllDestroyableThings mode we're pretending we can walk through
             // obstacles, but no blocker was found on the path - just go for the stash.
-            Job finallyItsAForgotISwear = JobMaker.MakeJob(JobDefOf.TakeInventory, target);
-            finallyItsAForgotISwear.count = target.stackCount;
-            finallyItsAForgotISwear.canBashDoors = true;
-            return finallyItsAForgotISwear;
+            Job forcedTakeJob = JobMaker.MakeJob(JobDefOf.TakeInventory, target);
+            forcedTakeJob.count = target.stackCount;
+            forcedTakeJob.canBashDoors = true;
+            return forcedTakeJob;
         }
         // Check if a pawn is carrying any Psychite
 
@@ -475,12 +475,12 @@ public static List<ThingDef> GetPsychiteDefs()
             graph.AddToil(arrivalToil);
 
             // Whenever a pawn is lost, re-enter the arrival toil
-            Transition arrivalToStealTransition = new Transition(arrivalToil, arrivalToil, true, true);
+            Transition pawnLostTransition = new Transition(arrivalToil, arrivalToil, true, true);
             // Source and target are the same toil: the third argument allows moving to the same
             // state and the fourth refreshes duties when that happens, so each lost pawn reassigns
             // the sappers' duties.
-            arrivalToStealTransition.AddTrigger(new Trigger_PawnLost());
-            graph.AddTransition(arrivalToStealTransition);
+            pawnLostTransition.AddTrigger(new Trigger_PawnLost());
+            graph.AddTransition(pawnLostTransition);
 
 // Main assault state
 LordToil_AssaultColony assaultToil = new LordToil_AssaultColony(false, false);
