@@ -18,7 +18,7 @@ using Verse.AI.Group;
 namespace RentaVio
 {
     // ============================================================
-    // PART 1: PSYCHITE DETECTION COMPONENT
+    // PSYCHITE DETECTION COMPONENT
     // ------------------------------------------------------------
     // A MapComponent that runs once per game hour, checking whether any
     // Psychite items exist on the map. Tracks how long the map has
@@ -157,7 +157,7 @@ public static List<ThingDef> GetPsychiteDefs()
     }
 
     // ============================================================
-    // PART 2: DRUG-SNATCHING JOB GIVER.
+    // DRUG-SNATCHING JOB GIVER.
     // ------------------------------------------------------------
     // The active part of the faction's AI. When a Withered Raider
     // asks this class for a Job, it hunts down Psychite items and
@@ -329,7 +329,7 @@ public static List<ThingDef> GetPsychiteDefs()
     }
 
     // ============================================================
-    // PART 3: RAID INCIDENT.
+    // RAID INCIDENT.
     // ------------------------------------------------------------
     // Spawns a group of raiders at the map edge, like a vanilla raid.
     // CanFireNowSub only allows it while the tracker is unlocked.
@@ -555,7 +555,7 @@ graph.AddToil(assaultToil);
     }
 
     // ============================================================
-    // PART 4: SUPPORTING TRIGGERS / CONDITIONS
+    // SUPPORTING TRIGGERS / CONDITIONS
     // ============================================================
 
     public class Trigger_PsychitePresent : Trigger
@@ -595,11 +595,11 @@ graph.AddToil(assaultToil);
     }
 
     // ============================================================
-    // PART 5: STEAL TOIL (STAGE 2)
+    // STEAL TOIL
     // ------------------------------------------------------------
     // A LordToil whose entire job is to assign the steal-duty to
     // all raiders of this lord. As long as the pawn is in this toil,
-    // its JobGiver_StealPsychite branch (Part 2) runs and picks
+    // its JobGiver_StealPsychite branch runs and picks
     // Psychite targets.
     // ============================================================
     public class LordToil_WitheredSteal : LordToil
