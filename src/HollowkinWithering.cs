@@ -135,7 +135,7 @@ namespace RentaVio
             Messages.Message(
                 "The withering has taken " + pawn.LabelShortCap +
                 ". They now join the ranks of the Withered.",
-                (LookTargets)pawn,
+                pawn,
                 MessageTypeDefOf.NegativeEvent,
                 historical: true);
         }
